@@ -6,8 +6,6 @@
  */
 using Microsoft.Extensions.Options;
 using MongoDB.Driver;
-using Moonlit;
-using Moonlit.Data;
 
 namespace Moonlit.Data
 {

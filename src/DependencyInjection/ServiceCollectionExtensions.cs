@@ -3,10 +3,6 @@
  * configuration delegate.
  */
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
-using Moonlit;
-using Moonlit.Data;
-using Moonlit.Data.DependencyInjection;
 using System;
 
 namespace Moonlit.Data.DependencyInjection
