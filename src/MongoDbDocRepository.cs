@@ -54,7 +54,7 @@ namespace Moonlit.Data
             // Dropping "_id" means the $set never touches the key the filter matched on.
             bsonDoc.Remove("_id");
             var updateDefinition = new BsonDocumentUpdateDefinition<TDocEntity>(
-                new MongoDB.Bson.BsonDocument("$set", bsonDoc));
+                new BsonDocument("$set", bsonDoc));
             // No upsert option is given, so an entity whose Id is not stored changes nothing and
             // is not inserted.
             _mongodb.GetCollection<TDocEntity>().UpdateOne(filter, updateDefinition);
